@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Data;
 using Component.TPLink;
 using Component.UObject;
-using Component.Rctr;
 using Stylet;
 
 namespace Calibrator

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Component.TPLink;
 using Component.UObject;
 using Component.UAV;
-using Component.Rctr;
 using Stylet;
 
 namespace Calibrator

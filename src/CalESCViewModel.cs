@@ -1,6 +1,5 @@
 using Component.TPLink;
 using Component.UObject;
-using Component.Rctr;
 using HostShare;
 using HostShare.Service;
 using HostShare.UAV;

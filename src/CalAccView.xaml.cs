@@ -1,0 +1,10 @@
+namespace Calibrator
+{
+    public partial class CalAccView
+    {
+        public CalAccView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Calibrator
+{
+    public partial class CalBatView
+    {
+        public CalBatView()
+        {
+            InitializeComponent();
+        }
+    }
+}
