@@ -133,6 +133,7 @@ namespace Calibrator
                 }
             }
                 // Reached only after every object returned a response.
+                SetCalibrate(uav.Admin[$"AccelCalib[{SelAccInst}]"]);
                 serInfo.Info($"{Tr.Get("Parameter")}{Tr.Get("Download")}{Tr.Get("Success")}");
           }
 

@@ -229,12 +229,12 @@ namespace Calibrator
             var infoVm = _container.Get<InfoBoxViewModel>();
             if (curUav != null)
             {
-                // This uses the battery index as the ADC index, unlike the read, which follows
-                // VoltADC.
-                var uobjFieldId = curUav.Admin.FieldId($"ADCSetting[{SelBatInst}].Scale");
+                // The ADC instance is the one VoltADC names, as in the read.
+                var adcInstId = curUav.Admin[$"BatSetting[{SelBatInst}]"]["VoltADC"];
+                var uobjFieldId = curUav.Admin.FieldId($"ADCSetting[{adcInstId}].Scale");
                 if (uobjFieldId == UInt32.MaxValue)
                 {
-                    infoVm.Warn($"Invalid ADCSetting[{SelBatInst}].Scale fieldId");
+                    infoVm.Warn($"Invalid ADCSetting[{adcInstId}].Scale fieldId");
                     return;
                 }
                 // The scale is truncated to ushort; a value outside 0..65535 or NaN does not
@@ -274,11 +274,12 @@ namespace Calibrator
             var infoVm = _container.Get<InfoBoxViewModel>();
             if (curUav != null)
             {
-                // The save uses the same battery-index field as Upload.
-                var uobjFieldId = curUav.Admin.FieldId($"ADCSetting[{SelBatInst}].Scale");
+                // The save uses the same VoltADC field as Upload.
+                var adcInstId = curUav.Admin[$"BatSetting[{SelBatInst}]"]["VoltADC"];
+                var uobjFieldId = curUav.Admin.FieldId($"ADCSetting[{adcInstId}].Scale");
                 if (uobjFieldId == UInt32.MaxValue)
                 {
-                    infoVm.Warn($"Invalid ADCSetting[{SelBatInst}].Scale fieldId");
+                    infoVm.Warn($"Invalid ADCSetting[{adcInstId}].Scale fieldId");
                     return;
                 }
                 var result = await curUav.Link.DoCmdSaveSetting(uobjFieldId);
