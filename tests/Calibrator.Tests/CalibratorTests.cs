@@ -80,7 +80,7 @@ namespace Calibrator.Tests
             var mag = Activate<CalMagViewModel>();
 
             mag.DoCmdStartSample();
-            while (mag.SampleCount < samples.Count)
+            for (var wait = 0; wait < 1000 && mag.SampleCount < samples.Count; wait++)
             {
                 await Task.Delay(10);
             }
