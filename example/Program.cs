@@ -75,10 +75,8 @@ string Run(string command)
                 .Select(p => $"{p.Name} = {Show(p.GetValue(tab))}"));
         case "dev":
             var parts = arg.Split('=', 2);
-            var dot = parts[0].LastIndexOf('.');
-            var uobj = dot < 0 ? null : aircraft.Current[parts[0].Substring(0, dot)];
-            var field = parts[0].Substring(dot + 1);
-            if (uobj?.Member.ContainsKey(field) != true)
+            var (uobj, field) = aircraft.Current.Field(aircraft.Current.FieldId(parts[0]));
+            if (uobj == null)
             {
                 return $"unknown: {parts[0]}";
             }
