@@ -129,9 +129,8 @@ namespace Calibrator
             var uavAdm = _container.Get<UAVAdmin>();
             if (uavAdm != null)
             {
-                // The instance count comes from the BatSetting metadata; Find returns null if it
-                // is absent.
-                var count = uavAdm.CurrUAV.Admin.AllMeta.Find(f => f.TypeName == "BatSetting").InstCnt;
+                // The instance count comes from the BatSetting metadata; without it there is none.
+                var count = uavAdm.CurrUAV.Admin.AllMeta.Find(f => f.TypeName == "BatSetting")?.InstCnt ?? 0;
                 AllBatInst.Clear();
                 for (int i = 0; i < count; i++)
                 {
@@ -185,8 +184,9 @@ namespace Calibrator
                 infoVm.Warn($"获取参数出错:{e}");
                 return;
             }
-            // Checked even after a clean await so that a cancelled set still stops here.
-            if (rest.Status != TaskStatus.RanToCompletion)
+            // Checked even after a clean await so that a cancelled set, or a field not read OK,
+            // still stops here.
+            if (rest.Status != TaskStatus.RanToCompletion || Array.Exists(rest.Result, rsp => rsp != RspCode.OK))
             {
                 infoVm.Warn("获取参数失败！");
                 return;

@@ -83,6 +83,7 @@ namespace Calibrator
         bool Run(string filename)
         {
             double TotalRadius = 0.0;
+            _isCalcSuccess = false;
 
             if (Data.Count == 0)
             {
@@ -284,9 +285,9 @@ namespace Calibrator
                 sw.WriteLine($"{_oft[0]} {_oft[1]} {_oft[2]}");
             }
             // GetResult only copies values after this flag is set, so a failed or thrown fit
-            // leaves the target unchanged.
-            _isCalcSuccess = true;
-            return true;
+            // leaves the target unchanged; a NaN from a square root above fails the fit.
+            _isCalcSuccess = !A_1.Exists(double.IsNaN);
+            return _isCalcSuccess;
         }
     }
 }

@@ -58,6 +58,19 @@ namespace Calibrator.Tests
                 _screen.Items.Select(tab => tab.DisplayName));
             Assert.IsType<CalMagViewModel>(_screen.ActiveItem);
             Assert.Empty(Start(new UAVAdmin()).Items);
+
+            var batSetting = Aircraft.ObjectDictionary.FindIndex(meta => meta.TypeName == "BatSetting");
+            var batSettingMeta = Aircraft.ObjectDictionary[batSetting];
+            Aircraft.ObjectDictionary.RemoveAt(batSetting);
+            try
+            {
+                var screen = Start(new UAVAdmin { CurrUAV = new UAV(new Aircraft()) });
+                Assert.Empty(screen.Items.OfType<CalBatViewModel>().Single().AllBatInst);
+            }
+            finally
+            {
+                Aircraft.ObjectDictionary.Insert(batSetting, batSettingMeta);
+            }
         }
 
         [Fact]
@@ -107,10 +120,18 @@ namespace Calibrator.Tests
         }
 
         [Fact]
-        public void MagCalcWithoutSamplesWarnsAndKeepsMagCalib()
+        public void MagCalcWithoutSamplesOrWithOneWarnsAndKeepsMagCalib()
         {
-            Activate<CalMagViewModel>().DoCmdCalc();
+            var mag = Activate<CalMagViewModel>();
+            mag.DoCmdCalc();
+            Assert.Contains("[Warn] CalibrationFail", _console.ToString());
 
+            // Stopped at once, the sampling takes one reading, from which the fit's square roots give NaN.
+            _console.GetStringBuilder().Clear();
+            _aircraft.MagSamples.Enqueue(new[] { 12.5f, -30.25f, 40.125f });
+            mag.DoCmdStartSample();
+            mag.DoCmdStopSample();
+            mag.DoCmdCalc();
             Assert.Contains("[Warn] CalibrationFail", _console.ToString());
             Assert.All(_uavAdmin.CurrUAV.Admin["MagCalib[0]"].Member.Values, value => Assert.Equal(0f, value));
         }
@@ -164,6 +185,17 @@ namespace Calibrator.Tests
 
             Assert.Contains("[Warn] Invalid ADCSetting[7].Scale fieldId", _console.ToString());
             Assert.All(_aircraft.Current.GetUObjs("ADCSetting"), adc => Assert.Equal((ushort)0, adc["Scale"]));
+        }
+
+        [Fact]
+        public void BatDownloadFromAnOfflineAircraftWarnsThatTheBatteryWasNotRead()
+        {
+            _aircraft.Online = false;
+            Activate<CalBatViewModel>();
+
+            _screen.DoCmdDownload();
+
+            Assert.Contains("[Warn] 获取参数失败！", _console.ToString());
         }
 
         [Fact]
