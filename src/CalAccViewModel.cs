@@ -47,10 +47,10 @@ namespace Calibrator
         /// <summary>
         /// Defaults to instances 0 and 1 and is not read from the aircraft.
         /// </summary>
-        private List<int> _allCompassInst = new List<int>() { 0, 1 };
+        private List<int> _allAccInst = new List<int>() { 0, 1 };
         public List<int> AllAccInst
         {
-            get { return _allCompassInst; }
+            get { return _allAccInst; }
             set
             {
                 if (Equals(AllAccInst, value))
@@ -58,23 +58,23 @@ namespace Calibrator
                     return;
                 }
 
-                _allCompassInst = value;
+                _allAccInst = value;
                 this.OnPropertyChanged(nameof(AllAccInst));
             }
         }
 
-        private int _selCompassInst = 0;
+        private int _selAccInst = 0;
         public int SelAccInst
         {
-            get { return _selCompassInst; }
+            get { return _selAccInst; }
             set
             {
-                if (_selCompassInst == value)
+                if (_selAccInst == value)
                 {
                     return;
                 }
 
-                _selCompassInst = value;
+                _selAccInst = value;
                 this.OnPropertyChanged(nameof(SelAccInst));
             }
         }
@@ -132,10 +132,10 @@ namespace Calibrator
                     return;
                 }
             }
-                // Reached only after every object returned a response.
-                SetCalibrate(uav.Admin[$"AccelCalib[{SelAccInst}]"]);
-                serInfo.Info($"{Tr.Get("Parameter")}{Tr.Get("Download")}{Tr.Get("Success")}");
-          }
+            // Reached only after every object returned a response.
+            SetCalibrate(uav.Admin[$"AccelCalib[{SelAccInst}]"]);
+            serInfo.Info($"{Tr.Get("Parameter")}{Tr.Get("Download")}{Tr.Get("Success")}");
+        }
 
         public async void Upload()
         {
