@@ -143,8 +143,7 @@ namespace Calibrator
         {
             // Parameters are fetched each time the view loads, so the displayed values follow the
             // aircraft.
-            var index = SelBatInst;
-            GetCalBatteryUobj(index);
+            GetCalBatteryUobj(SelBatInst);
         }
 
 
@@ -154,14 +153,14 @@ namespace Calibrator
         /// async void: callers cannot await it, and a quick change of instance can let an older
         /// reply overwrite newer values.
         /// </summary>
-        private async void GetCalBatteryUobj(int batterInt)
+        private async void GetCalBatteryUobj(int batInst)
         {
-            if (batterInt < 0)
+            if (batInst < 0)
             {
                 return;
             }
-            var batSettingName = $"BatSetting[{batterInt}]";
-            var batteryName = $"Battery[{batterInt}]";
+            var batSettingName = $"BatSetting[{batInst}]";
+            var batteryName = $"Battery[{batInst}]";
 
             var tasks = new List<Task<RspCode>>();
 
@@ -173,11 +172,11 @@ namespace Calibrator
             tasks.Add(curUav.Link.DoCmdGetField(curUav.Admin, batSettingName));
             tasks.Add(curUav.Link.DoCmdGetField(curUav.Admin, batteryName));
 
-            var rest = Task.WhenAll(tasks);
+            var results = Task.WhenAll(tasks);
             var infoVm = _container.Get<InfoBoxViewModel>();
             try
             {
-                await rest;
+                await results;
             }
             catch (Exception e)
             {
@@ -186,12 +185,12 @@ namespace Calibrator
             }
             // Checked even after a clean await so that a cancelled set, or a field not read OK,
             // still stops here.
-            if (rest.Status != TaskStatus.RanToCompletion || Array.Exists(rest.Result, rsp => rsp != RspCode.OK))
+            if (results.Status != TaskStatus.RanToCompletion || Array.Exists(results.Result, rsp => rsp != RspCode.OK))
             {
                 infoVm.Warn("获取参数失败！");
                 return;
             }
-            var adcInstId = curUav.Admin[$"BatSetting[{batterInt}]"]["VoltADC"];
+            var adcInstId = curUav.Admin[batSettingName]["VoltADC"];
             if (adcInstId == null)
             {
                 infoVm.Warn("获取参数[BatSetting.VoltADC]失败！");
@@ -199,8 +198,8 @@ namespace Calibrator
             }
             // The ADC index comes from the battery setting, so it can differ from the battery
             // index.
-            var ADCSettingName = $"ADCSetting[{adcInstId}]";
-            var adcrsp = await curUav.Link.DoCmdGetField(curUav.Admin, ADCSettingName);
+            var adcSettingName = $"ADCSetting[{adcInstId}]";
+            var adcrsp = await curUav.Link.DoCmdGetField(curUav.Admin, adcSettingName);
             if (adcrsp != RspCode.OK)
             {
                 infoVm.Warn("获取参数[ADCSetting]失败！");
@@ -209,7 +208,7 @@ namespace Calibrator
 
             // Volt is in millivolts and shown in volts.
             CurVolt = (UInt16)curUav.Admin[batteryName]["Volt"] / 1000f;
-            OldScale = (UInt16)curUav.Admin[ADCSettingName]["Scale"];
+            OldScale = (UInt16)curUav.Admin[adcSettingName]["Scale"];
             // The measured voltage starts equal to the reported one, which would keep the scale
             // unchanged until edited.
             RealVolt = CurVolt;
@@ -217,8 +216,7 @@ namespace Calibrator
         }
         public void Download()
         {
-            var index = SelBatInst;
-            GetCalBatteryUobj(index);
+            GetCalBatteryUobj(SelBatInst);
 
         }
 
@@ -300,8 +298,7 @@ namespace Calibrator
 
         public void SelectInt()
         {
-            var index = SelBatInst;
-            GetCalBatteryUobj(index);
+            GetCalBatteryUobj(SelBatInst);
         }
 
         public void CalculationScale()
