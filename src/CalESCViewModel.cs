@@ -30,7 +30,7 @@ namespace Calibrator
 
         #endregion
 
-        #region Methode
+        #region Methods
 
         public void Download()
         {
@@ -56,10 +56,10 @@ namespace Calibrator
 
             // The channel is entered from 1 but sent from 0; "0" sends -1 and non-numeric text
             // throws.
-            var test = byte.Parse(para) - 1;
+            var channel = byte.Parse(para) - 1;
 
             // Sent without waiting for a reply, so a lost command is not reported.
-            link.SendCmdSetField(admin, fieldId, test);
+            link.SendCmdSetField(admin, fieldId, channel);
         }
 
         public bool CanDoCmdStart()
@@ -70,7 +70,7 @@ namespace Calibrator
         {
             var uavAdm = _container.Get<UAVAdmin>();
 
-            var admin = _container.Get<UAVAdmin>().CurrUAV.Admin;
+            var admin = uavAdm.CurrUAV.Admin;
             var link = uavAdm.CurrUAV.Link;
 
             var fieldId = admin.FieldId("Actuator.CalibEn");
