@@ -20,18 +20,18 @@ namespace Calibrator
             // on load.
             if (uavAdm.CurrUAV != null)
             {
-                var vm1 = new CalMagViewModel(container, winManager);
-                var vm2 = new CalESCViewModel(container, winManager);
-                var vm3 = new CalAccViewModel(container, winManager);
-                var vm4 = new CalBatViewModel(container, winManager);
+                var magVm = new CalMagViewModel(container, winManager);
+                var escVm = new CalESCViewModel(container, winManager);
+                var accVm = new CalAccViewModel(container, winManager);
+                var batVm = new CalBatViewModel(container, winManager);
 
                 // The battery tab is added before the accelerometer tab, so tab order differs from
                 // creation order.
-                Items.Add(vm1);
-                Items.Add(vm2);
-                Items.Add(vm4);
-                Items.Add(vm3);
-                ActiveItem = vm1;
+                Items.Add(magVm);
+                Items.Add(escVm);
+                Items.Add(batVm);
+                Items.Add(accVm);
+                ActiveItem = magVm;
 
                 container.Get<IEventAggregator>().Subscribe(this);
             }
@@ -49,7 +49,7 @@ namespace Calibrator
 
         public void Handle(IGXEvent message)
         {
-            if (message is UAVSelectEvent evt)
+            if (message is UAVSelectEvent)
             {
 
             }
