@@ -51,9 +51,7 @@ namespace Calibrator
         {
             string dir, filename;
 
-            var mydoc = AppContext.BaseDirectory;
-
-            dir = Path.Combine(mydoc, "MagLog");
+            dir = Path.Combine(AppContext.BaseDirectory, "MagLog");
 
             filename = Path.Combine(dir, $"{DateTime.Now:yyyyMMddHHmmss}.txt");
 
@@ -87,7 +85,6 @@ namespace Calibrator
 
             if (Data.Count == 0)
             {
-                _isCalcSuccess = false;
                 return false;
             }
 
